@@ -305,6 +305,14 @@ namespace CastleFreedom
         }
     }
 
+    /// <summary>Floor required under an unwalled station for the roof-free speed bonus; sent as its int.</summary>
+    internal enum SpeedFloorMode
+    {
+        None = 0,
+        AnyCastleFloor = 1,
+        MatchingFloorOnly = 2,
+    }
+
     /// <summary>Plain copy of all config values as exchanged between server and client.</summary>
     internal struct RuleSettings
     {
@@ -514,6 +522,15 @@ namespace CastleFreedom
             if (!em.HasComponent<PrefabGUID>(e)) return Id(e) + "(noPrefab)";
             return Id(e) + " " + PrefabName(world, em.GetComponentData<PrefabGUID>(e));
         }
+    }
+
+    /// <summary>Floor coverage of a footprint, as FloorFootprintChecker reports it.</summary>
+    internal struct FootprintResult
+    {
+        public bool AllHaveFloor;
+        public bool AnyHasFloor;
+        public bool AllMatchFloor;
+        public bool AnyMatchFloor;
     }
 
     /// <summary>

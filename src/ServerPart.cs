@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using ProjectM;
 using ProjectM.CastleBuilding;
 using ProjectM.Network;
