@@ -213,7 +213,7 @@ namespace ProjectM
             new PrefabCollectionSystem(), new ChatMessageSystem(), new CastleBlockSystem(),
             new CastleBuildingWorkstationsSystem(), new AchievementSystem(), new ServerBootstrapSystem());
 
-        public static World CreateClient() => new World("Client", new GameplayInputSystem(), new ClientChatSystem());
+        public static World CreateClient() => new World("Client", new ClientChatSystem(), new GameplayInputSystem());
     }
 
     /// <summary>
