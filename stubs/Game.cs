@@ -209,11 +209,11 @@ namespace ProjectM
     /// <summary>The worlds the game creates, with their systems in update order.</summary>
     public static class GameWorlds
     {
-        public static World CreateServer() => new World("Server",
+        public static World CreateServer() => new World(
             new PrefabCollectionSystem(), new ChatMessageSystem(), new CastleBlockSystem(),
             new CastleBuildingWorkstationsSystem(), new AchievementSystem(), new ServerBootstrapSystem());
 
-        public static World CreateClient() => new World("Client", new ClientChatSystem(), new GameplayInputSystem());
+        public static World CreateClient() => new World(new ClientChatSystem(), new GameplayInputSystem());
     }
 
     /// <summary>

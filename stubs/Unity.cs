@@ -214,12 +214,10 @@ namespace Unity.Entities
     public sealed class World
     {
         private readonly List<SystemBase> _systems = new List<SystemBase>();
-        public string Name { get; }
         public EntityManager EntityManager { get; } = new EntityManager();
 
-        public World(string name, params SystemBase[] systems)
+        public World(params SystemBase[] systems)
         {
-            Name = name;
             foreach (var system in systems)
             {
                 system.World = this;
