@@ -234,7 +234,11 @@ namespace ProjectM
             _all = em.CreateEntityQuery(new EntityQueryDesc { All = types, Options = EntityQueryOptions.IncludeDisabledEntities });
             Added = new EntityQuery(() => _all.Entities.Where(e => !_known.ContainsKey(e)));
             Changed = new EntityQuery(() => _all.Entities.Where(e => _known.TryGetValue(e, out object s) && !Equals(s, _snapshot(_em, e))));
-            Removed = new EntityQuery(() => _known.Keys.Where(e => !_em.Exists(e) || !_all.Entities.Contains(e)));
+            Removed = new EntityQuery(() =>
+            {
+                var current = _all.Entities.ToHashSet();
+                return _known.Keys.Where(e => !current.Contains(e));
+            });
         }
 
         internal EntityQuery Added { get; }
