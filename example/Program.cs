@@ -5,6 +5,7 @@
 //   client <configDir> <port> <name> <platformId>
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -16,6 +17,7 @@ using ProjectM.Network;
 using ProjectM.Shared;
 using ProjectM.UI;
 using Stunlock.Core;
+using Stunlock.Localization;
 using Stunlock.Network;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -63,6 +65,16 @@ internal static class Program
         var levelEvents = em.CreateEntityQuery(ComponentType.ReadOnly<CastleWorkstationLevelModified>());
         var clock = Stopwatch.StartNew();
         int shown = 0;
+        // Client: the bonus tooltip texts the player sees, printed whenever one changes.
+        var tooltips = new Dictionary<string, string>();
+        void ShowTooltips()
+        {
+            if (server) return;
+            foreach (var pair in Localization._LocalizedStrings)
+                if (!tooltips.TryGetValue(pair.Key, out string seen) || seen != pair.Value)
+                    Console.WriteLine("[tooltip] " + (tooltips[pair.Key] = pair.Value));
+        }
+        ShowTooltips();
         while (!stop && !(link?.Closed ?? false))
         {
             while (input.TryDequeue(out string line))
@@ -80,6 +92,7 @@ internal static class Program
             link?.Pump();
             if (chat != null)
                 for (; shown < chat.ShownMessages.Count; shown++) Console.WriteLine("[chat] " + chat.ShownMessages[shown]);
+            ShowTooltips();
             var events = levelEvents.ToEntityArray(Unity.Collections.Allocator.Temp);
             for (int i = 0; i < events.Length; i++)
             {
@@ -92,6 +105,7 @@ internal static class Program
         }
 
         plugin.Unload();
+        ShowTooltips();
         host?.Dispose();
         link?.Dispose();
         return 0;

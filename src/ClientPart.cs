@@ -18,7 +18,6 @@ namespace CastleFreedom
         internal static bool ServerHasMod;
         /// <summary>The server's active rules as last received, for the tooltips.</summary>
         internal static RuleSettings ServerRules;
-        internal static bool ServerOnly;
         /// <summary>Goes up whenever ServerHasMod or ServerRules may have changed.</summary>
         internal static int ServerRulesVersion;
 
@@ -55,7 +54,7 @@ namespace CastleFreedom
                     {
                         // The greeting stays visible in the chat.
                         ServerHasMod = true;
-                        SetServerRules(rules, false);
+                        SetServerRules(rules);
                         _sendPending = true;
                         CastleFreedomConfig.Diag("Server greeting received: " + rules.Describe());
                     }
@@ -76,7 +75,7 @@ namespace CastleFreedom
             else if (Protocol.TryParseRules(words, out RuleSettings rules, out bool serverOnly))
             {
                 ServerHasMod = true;
-                SetServerRules(rules, serverOnly);
+                SetServerRules(rules);
                 if (serverOnly)
                     Util.Log.LogInfo("Server-only rules are active and override this client's settings: " + rules.Describe());
                 else
@@ -88,10 +87,9 @@ namespace CastleFreedom
             }
         }
 
-        private static void SetServerRules(RuleSettings rules, bool serverOnly)
+        private static void SetServerRules(RuleSettings rules)
         {
             ServerRules = rules;
-            ServerOnly = serverOnly;
             ServerRulesVersion++;
         }
 
@@ -111,7 +109,6 @@ namespace CastleFreedom
             if (ReferenceEquals(_world, world)) return;
             _world = world;
             ServerHasMod = false;
-            ServerOnly = false;
             _sendPending = false;
             ServerRulesVersion++;
         }
@@ -124,6 +121,7 @@ namespace CastleFreedom
     internal static class ClientUiTooltips
     {
         // Localization keys of the game's requirement lines: station matching floor, Treasury, speed.
+        // Placeholders matching the stand-in table (stubs/Game.cs): the game's own keys can't be had here.
         private const string StationFloorKey = "6c0d7a52-4c8e-4a55-9a3f-2f1b8c0e4d11";
         private const string TreasuryKey = "0f3b2d6e-8a41-4c7d-b5e2-7d9c1a3e5f22";
         private const string SpeedKey = "a4e19c3b-5d27-4f80-8c61-3b2e9f7d1a33";
