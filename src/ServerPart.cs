@@ -421,8 +421,7 @@ namespace CastleFreedom
                 // Unlike IsAuthorizedClient, this ignores UseServerConfigOnly, so admins and the
                 // host can reload the server file in every mode.
                 bool isAuth = user.IsAdmin || (_isLocalHostedServer && user.PlatformId == _localHostPlatformId);
-                if (isAuth)
-                    ReloadServerConfigFile(world, broadcast: !isModded || UseServerConfigOnly.Value, sourceLabel: "manual .cf reload");
+                bool reloaded = isAuth && ReloadServerConfigFile(world, broadcast: !isModded || UseServerConfigOnly.Value, sourceLabel: "manual .cf reload");
 
                 if (isModded)
                 {
@@ -435,7 +434,9 @@ namespace CastleFreedom
                 }
                 else if (isAuth)
                 {
-                    SendChatLine(em, user, _activeRules.Enabled
+                    SendChatLine(em, user, !reloaded
+                        ? "[CastleFreedom] <color=#FF5555>Server config reload failed; the previous rules stay active.</color>"
+                        : _activeRules.Enabled
                         ? $"[CastleFreedom] <color=#55FF55>Server config reloaded.</color> Use {Cyan(".cf status")} to view active rules."
                         : $"[CastleFreedom] <color=#55FF55>Server config reloaded</color> (Mod: {OnOff(false)}).");
                 }
