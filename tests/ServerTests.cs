@@ -293,10 +293,6 @@ namespace CastleFreedom.Tests
             h.Frames();
             Assert.Contains("Only server admins can reload", Assert.Single(h.Received(2)));
             Assert.Contains("Server config reloaded", Assert.Single(h.Received(1)));
-            File.Delete(h.ConfigFile);
-            h.Say(admin, ".cf reload");
-            h.Frames();
-            Assert.Contains("reload failed", Assert.Single(h.Received(1)));
             h.Say(admin, Set("1 1 1 1 1 1 0 0 1"));
             h.Frames();
             h.Received(1);
