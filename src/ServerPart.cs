@@ -578,10 +578,10 @@ namespace CastleFreedom
             var em = world.EntityManager;
             if (!_initialEvalDone)
             {
-                var btfs = world.GetExistingSystemManaged<CastleBlockSystem>();
+                var cbs = world.GetExistingSystemManaged<CastleBlockSystem>();
                 // The startup pass waits until floors or active stations exist, then repeats each
                 // tick until EvaluateAll succeeds.
-                if (btfs != null && btfs._Floors.IsCreated && (btfs._Floors.Count() > 0 || _activeWorkstationQuery.CalculateEntityCount() > 0))
+                if (cbs != null && cbs._Floors.IsCreated && (cbs._Floors.Count() > 0 || _activeWorkstationQuery.CalculateEntityCount() > 0))
                     EvaluateAll(world, em, includeDisabled: true, reason: "startupInit");
             }
 
@@ -593,8 +593,8 @@ namespace CastleFreedom
 
         private static void PollNewlyActiveWorkstations(World world, EntityManager em)
         {
-            var btfs = world.GetExistingSystemManaged<CastleBlockSystem>();
-            if (btfs == null || !btfs._Floors.IsCreated) return;
+            var cbs = world.GetExistingSystemManaged<CastleBlockSystem>();
+            if (cbs == null || !cbs._Floors.IsCreated) return;
             var entities = _activeWorkstationQuery.ToEntityArray(Allocator.TempJob);
             try
             {
@@ -606,7 +606,7 @@ namespace CastleFreedom
                     // false for any station already seen.
                     if (!SeenActiveWorkstations.Add(Util.Key(entity))) continue;
                     newCount++;
-                    if (WorkstationEvaluator.EvaluateEntity(world, em, btfs, entity, _activeRules, "streamIn", Diag)) updated++;
+                    if (WorkstationEvaluator.EvaluateEntity(world, em, cbs, entity, _activeRules, "streamIn", Diag)) updated++;
                 }
                 if (updated > 0) Diag($"Chunk stream-in evaluated {newCount} new active workstation(s), updated={updated}.");
             }
@@ -615,8 +615,8 @@ namespace CastleFreedom
 
         private static void EvaluateAll(World world, EntityManager em, bool includeDisabled, string reason)
         {
-            var btfs = world.GetExistingSystemManaged<CastleBlockSystem>();
-            if (btfs == null || !btfs._Floors.IsCreated) return;
+            var cbs = world.GetExistingSystemManaged<CastleBlockSystem>();
+            if (cbs == null || !cbs._Floors.IsCreated) return;
             // Set only once the floor data exists, so the startup pass in Tick keeps retrying
             // until then.
             _initialEvalDone = true;
@@ -634,7 +634,7 @@ namespace CastleFreedom
                     if (!em.HasComponent<Disabled>(entity)) SeenActiveWorkstations.Add(Util.Key(entity));
                     if (!WorkstationEvaluator.IsEligibleWorkstation(em, entity)) continue;
                     total++;
-                    if (WorkstationEvaluator.EvaluateEntity(world, em, btfs, entity, _activeRules, reason, Diag)) updated++;
+                    if (WorkstationEvaluator.EvaluateEntity(world, em, cbs, entity, _activeRules, reason, Diag)) updated++;
                 }
             }
             finally { entities.Dispose(); }
