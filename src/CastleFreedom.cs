@@ -450,7 +450,7 @@ namespace CastleFreedom
             if (!int.TryParse(parts[offset + 6], NumberStyles.Integer, CultureInfo.InvariantCulture, out mode)) return false;
             // An unknown mode value, for example 5, is mapped to 0 rather than rejected, so the
             // rest of the message is still applied.
-            if (mode < 0 || mode > 2) mode = 0;
+            if (mode < 0 || mode > (int)SpeedFloorMode.MatchingFloorOnly) mode = 0;
             rules.Enabled = parts[offset + 0] == "1";
             rules.EnableStationFloorBonusWithoutWalls = parts[offset + 1] == "1";
             rules.EnableTreasuryWithoutWalls = parts[offset + 2] == "1";

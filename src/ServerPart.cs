@@ -65,7 +65,7 @@ namespace CastleFreedom
             // A local solo or self-hosted server is detected by its config path containing
             // "BepInEx_Server".
             _isLocalHostedServer = Paths.ConfigPath.IndexOf("BepInEx_Server", StringComparison.OrdinalIgnoreCase) >= 0;
-            var pluginInfo = new BepInPlugin("com.zenroVel.CastleFreedom", "CastleFreedom", "1.0.0");
+            var pluginInfo = new BepInPlugin(CastleFreedomPlugin.PluginGUID, CastleFreedomPlugin.PluginName, CastleFreedomPlugin.PluginVersion);
             ServerConfigFile = new ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, ServerConfigFileName), true, pluginInfo);
             UseServerConfigOnly = ServerConfigFile.Bind("Server 1. Who decides", "UseServerConfigOnly", false,
                 "Off (default): in Solo / Self-Hosted play (and for Server Admins), settings from the host/admin's client config sync live to the server; non-admin players can never override server rules. On: ignores all client configs (even from admins) and always uses section Server 2 below.");
@@ -99,7 +99,7 @@ namespace CastleFreedom
             // Setting pending equal to loaded means the live poll does nothing until the file is
             // saved again.
             _pendingWriteTime = _loadedWriteTime;
-            Util.Log.LogInfo($"CastleFreedom v1.0.0 loaded " +
+            Util.Log.LogInfo($"{CastleFreedomPlugin.PluginName} v{CastleFreedomPlugin.PluginVersion} loaded " +
                 $"(server part, {(_isLocalHostedServer ? "local solo/hosted" : "dedicated")}, UseServerConfigOnly={UseServerConfigOnly.Value}, {_activeRules.Describe()}).");
         }
 
@@ -292,7 +292,7 @@ namespace CastleFreedom
 
         private static void SendRulesToUser(EntityManager em, User user, RuleSettings rules, bool serverOnly)
         {
-            SendChatLine(em, user, "[[CastleFreedom]] " + Protocol.RulesWire(rules, serverOnly));
+            SendChatLine(em, user, Protocol.Marker + Protocol.RulesWire(rules, serverOnly));
         }
 
         private static void BroadcastRulesToModdedClients(EntityManager em, RuleSettings rules, bool serverOnly)
@@ -430,7 +430,7 @@ namespace CastleFreedom
                     PendingReloadFeedback.Add(user.PlatformId);
                     // The double-bracket prefix marks a protocol message for the modded client
                     // rather than a line meant for the player.
-                    SendChatLine(em, user, "[[CastleFreedom]] reload");
+                    SendChatLine(em, user, Protocol.Marker + Protocol.ReloadWire);
                 }
                 else if (isAuth)
                 {
