@@ -152,8 +152,7 @@ internal static class WorkstationEvaluator
 
                 if (rules.EnableSpeedBonusWithoutRoof)
                 {
-                    var heartConn = em.GetComponentData<CastleHeartConnection>(e);
-                    Entity heart = heartConn.CastleHeartEntity._Entity;
+                    Entity heart = em.GetComponentData<CastleHeartConnection>(e).CastleHeartEntity._Entity;
                     bool gateOk = QuestGate.IsCastleUnlocked(em, heart, rules.RequireBuildingACastleQuest);
                     if (gateOk && SatisfiesSpeedFloorRequirement(rules.SpeedBonusFloorRequirement, cw.MatchingFloorType, floorSatisfied, floorMatched))
                     {
